@@ -78,7 +78,7 @@ namespace CallHook
 
     public sealed class GlobalSettings
     {
-        private static readonly string Dir = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+        internal static readonly string Dir = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
         private static readonly string FilePath = System.IO.Path.Combine(Dir, "settings.json");
         private static readonly string LegacyFilePath = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvdaLin", "CallHook", "settings.json");
@@ -107,6 +107,14 @@ namespace CallHook
         public List<WatchRule> WatchList { get; set; } = new();
         public List<string> SuppressedModules { get; set; } = new();
         public List<string> GlobalModules { get; set; } = new();
+        /// Base address of the licence and release server.
+        public string Server { get; set; } = "http://localhost:5077";
+        public static readonly string[] DefaultModules = {
+            "ntdll","kernel32","kernelbase","user32","gdi32","advapi32","ole32","oleaut32",
+            "combase","shell32","shlwapi","comctl32","comdlg32","ws2_32","wininet","rpcrt4",
+            "msvcrt","ucrtbase","crypt32","secur32","bcrypt","setupapi","version","winmm",
+            "gdiplus","dbghelp","psapi","imm32"
+        };
         public static GlobalSettings Instance { get; private set; } = Load();
         public static event Action? Changed;
         public static GlobalSettings Load()
@@ -148,13 +156,8 @@ namespace CallHook
             FollowChildren = FollowChildren, LoadSymbols = LoadSymbols, WatchEnabled = WatchEnabled,
             WatchList = WatchList.Select(r => r.Clone()).ToList(),
             SuppressedModules = new List<string>(SuppressedModules),
-            GlobalModules = new List<string>(GlobalModules)
-        };
-        public static readonly string[] DefaultModules = {
-            "ntdll","kernel32","kernelbase","user32","gdi32","advapi32","ole32","oleaut32",
-            "combase","shell32","shlwapi","comctl32","comdlg32","ws2_32","wininet","rpcrt4",
-            "msvcrt","ucrtbase","crypt32","secur32","bcrypt","setupapi","version","winmm",
-            "gdiplus","dbghelp","psapi","imm32"
+            GlobalModules = new List<string>(GlobalModules),
+            Server = Server
         };
 
         private void EnsureModuleDefaults()
