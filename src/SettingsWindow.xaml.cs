@@ -128,7 +128,8 @@ namespace CallHook
                     if (loaded != null) { loaded.Clamp(); loaded.EnsureModuleDefaults(); return loaded; }
                 }
             }
-            catch { }
+            // An unreadable file is kept as settings.json.bad before the defaults are written over it.
+            catch { try { File.Copy(FilePath, FilePath + ".bad", true); } catch { } }
             var d = new GlobalSettings(); d.EnsureModuleDefaults(); return d;
         }
 
@@ -143,7 +144,7 @@ namespace CallHook
         public void Save()
         {
             Clamp();
-            try { Directory.CreateDirectory(Dir); File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOpts)); } catch { }
+            Directory.CreateDirectory(Dir); File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOpts));
             Instance = this;
             Changed?.Invoke();
         }

@@ -249,7 +249,8 @@ public static class SymbolDownloader
             srcStream.CopyTo(dst);
             return true;
         }
-        catch (OperationCanceledException) { throw; }
+        // Only the caller's cancellation escapes; the client's timeout is one failed download.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch
         {
             // A partial file is deleted so that File.Exists in Run will not later mistake it for a
@@ -302,7 +303,7 @@ public static class SymbolDownloader
     private static IEnumerable<string> SafeFiles(string root, string pat, SearchOption opt)
     {
         // A missing or unreadable folder yields an empty list instead of throwing.
-        try { return Directory.Exists(root) ? Directory.EnumerateFiles(root, pat, opt) : Array.Empty<string>(); }
+        try { return Directory.Exists(root) ? Directory.EnumerateFiles(root, pat, opt).ToArray() : Array.Empty<string>(); }
         catch { return Array.Empty<string>(); }
     }
 }

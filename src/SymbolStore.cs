@@ -197,8 +197,7 @@ public sealed class SymbolStore
             if (UnDecorateSymbolName(name, buf, (uint)buf.Capacity, UNDNAME_NAME_ONLY) > 0
                 && buf.Length > 0)
             {
-                string u = buf.ToString();
-                return u.IndexOf(' ') >= 0 ? u.Replace(" ", "") : u;   // "virtual void __cdecl" -> modifiers vanish under NAME_ONLY, but strip defensively
+                return buf.ToString();   // spaces stay, e.g. "operator new"; the name is not re-parsed
             }
         }
         catch { }

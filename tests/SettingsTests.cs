@@ -40,10 +40,12 @@ public class SettingsTests
     [Fact]
     public void Unreadable_settings_fall_back_to_defaults()
     {
+        File.Delete(SettingsFile + ".bad");
         File.WriteAllText(SettingsFile, "{ not json");
         var s = GlobalSettings.Load();
         Assert.Equal(20000u, s.MaxRows);
         Assert.Equal(GlobalSettings.DefaultModules, s.GlobalModules);
+        Assert.Equal("{ not json", File.ReadAllText(SettingsFile + ".bad"));   // kept, not written over
     }
 
     [Fact]
