@@ -35,13 +35,13 @@ namespace CallHook
             MaxSessionsBox.Text = s.MaxSessions.ToString(CultureInfo.InvariantCulture);
             AutoSaveChk.IsChecked = s.AutoSaveSessions;
             AutoUpdateChk.IsChecked = s.AutoUpdate;
-            GlobalModulesBox.Text = string.Join(Environment.NewLine, s.SuppressedModules);
+            SuppressedModulesBox.Text = string.Join(Environment.NewLine, s.SuppressedModules);
         }
 
-        private List<string> ParseGlobalModules()
+        private List<string> ParseSuppressedModules()
         {
             var list = new List<string>();
-            foreach (var t in GlobalModulesBox.Text.Split(new[] { '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var t in SuppressedModulesBox.Text.Split(new[] { '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var x = t.Trim().ToLowerInvariant();
                 if (x.EndsWith(".dll", StringComparison.Ordinal)) x = x[..^4];
@@ -65,7 +65,7 @@ namespace CallHook
             s.LoadSymbols = LoadSymbolsChk.IsChecked == true;
             s.AutoSaveSessions = AutoSaveChk.IsChecked == true;
             s.AutoUpdate = AutoUpdateChk.IsChecked == true;
-            s.SuppressedModules = ParseGlobalModules();
+            s.SuppressedModules = ParseSuppressedModules();
             if (double.TryParse(FontSizeBox.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var fs)) s.TraceFontSize = fs;
             if (uint.TryParse(MaxRowsBox.Text.Trim(), out var mr)) s.MaxRows = mr;
             if (uint.TryParse(MaxSessionsBox.Text.Trim(), out var ms)) s.MaxSessions = ms;
