@@ -78,9 +78,9 @@ namespace CallHook
 
     public sealed class GlobalSettings
     {
-        internal static readonly string Dir = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
-        private static readonly string FilePath = System.IO.Path.Combine(Dir, "settings.json");
-        private static readonly string LegacyFilePath = System.IO.Path.Combine(
+        internal static readonly string Dir = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+        private static readonly string FilePath = Path.Combine(Dir, "settings.json");
+        private static readonly string LegacyFilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvdaLin", "CallHook", "settings.json");
 
         private static readonly JsonSerializerOptions JsonOpts = new()
@@ -171,23 +171,23 @@ namespace CallHook
 
     public static class InjectedTracker
     {
-        private static readonly string Dir = System.IO.Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
-        private static readonly string FilePath = System.IO.Path.Combine(Dir, "injected.json");
+        private static readonly string Dir = Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
+        private static readonly string FilePath = Path.Combine(Dir, "injected.json");
         private static readonly object Gate = new();
-        private static readonly System.Collections.Generic.HashSet<int> Pids = Load();
+        private static readonly HashSet<int> Pids = Load();
 
-        private static System.Collections.Generic.HashSet<int> Load()
+        private static HashSet<int> Load()
         {
             try
             {
                 if (File.Exists(FilePath))
                 {
-                    var l = JsonSerializer.Deserialize<System.Collections.Generic.List<int>>(File.ReadAllText(FilePath));
-                    if (l != null) return new System.Collections.Generic.HashSet<int>(l);
+                    var l = JsonSerializer.Deserialize<List<int>>(File.ReadAllText(FilePath));
+                    if (l != null) return new HashSet<int>(l);
                 }
             }
             catch { }
-            return new System.Collections.Generic.HashSet<int>();
+            return new HashSet<int>();
         }
         private static void Save() { try { Directory.CreateDirectory(Dir); File.WriteAllText(FilePath, JsonSerializer.Serialize(Pids.ToList())); } catch { } }
         public static void Add(int pid) { lock (Gate) { if (Pids.Add(pid)) Save(); } }
