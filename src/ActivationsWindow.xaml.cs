@@ -9,7 +9,7 @@ public partial class ActivationsWindow : Window
     /// <summary>
     /// Shown when no slots remain, and on unreachable or failed server answers.
     /// </summary>
-    private static readonly Brush Red = new SolidColorBrush(Color.FromRgb(224, 108, 117));
+    internal static readonly Brush Red = new SolidColorBrush(Color.FromRgb(224, 108, 117));
 
     public ActivationsWindow()
     {

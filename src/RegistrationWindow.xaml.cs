@@ -36,7 +36,7 @@ namespace CallHook
             var (ok, msg) = await LicenseManager.Current.RegisterTrialAsync();
             ResultText.Text = msg;
             ResultText.Foreground = ok ? (Brush)FindResource("Gold")
-                                       : new SolidColorBrush(Color.FromRgb(0xE0, 0x6C, 0x75));
+                                       : ActivationsWindow.Red;
             ShowStatus();
             RegisterBtn.IsEnabled = true;
             if (ok) { DialogResult = true; Close(); }
@@ -50,7 +50,7 @@ namespace CallHook
             var (ok, msg) = await LicenseManager.Current.RegisterAsync(EmailBox.Text, KeyBox.Text);
             ResultText.Text = msg;
             ResultText.Foreground = ok ? (Brush)FindResource("Gold")
-                                       : new SolidColorBrush(Color.FromRgb(0xE0, 0x6C, 0x75));
+                                       : ActivationsWindow.Red;
             ShowStatus();
             RegisterBtn.IsEnabled = true;
             if (ok) { DialogResult = true; Close(); }
